@@ -50,10 +50,18 @@ internal sealed class GameSettings {
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (!File.Exists(file)) return values;
         foreach (var line in File.ReadAllLines(file, Utf8)) {
-            int separator = line.IndexOf('=');
-            if (separator > 0) values[line.Substring(0, separator).Trim()] = line.Substring(separator + 1).Trim();
+            var key = Key(line);
+            if (key.Length > 0) values[key] = line.Substring(line.IndexOf('=') + 1).Trim();
         }
         return values;
+    }
+
+    /// <summary>
+    /// The text before the first '=', trimmed; "" for a line without one or with nothing before it.
+    /// </summary>
+    private static string Key(string line) {
+        int separator = line.IndexOf('=');
+        return separator > 0 ? line.Substring(0, separator).Trim() : "";
     }
 
     /// <summary>
@@ -64,8 +72,7 @@ internal sealed class GameSettings {
         var lines = File.Exists(file) ? File.ReadAllLines(file, Utf8).ToList() : new List<string>();
         var pending = new Dictionary<string, string>(changes, StringComparer.OrdinalIgnoreCase);
         for (int index = 0; index < lines.Count; index++) {
-            int separator = lines[index].IndexOf('=');
-            var key = separator > 0 ? lines[index].Substring(0, separator).Trim() : "";
+            var key = Key(lines[index]);
             if (!pending.TryGetValue(key, out var value)) continue;
             lines[index] = key + "=" + value;
             pending.Remove(key);
