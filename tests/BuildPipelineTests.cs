@@ -98,6 +98,25 @@ public class BuildPipelineTests {
         Assert.True(!File.Exists("/proc/" + child + "/stat") || File.ReadAllText("/proc/" + child + "/stat").Contains(") Z"));
     }
 
+    [Fact]
+    public void BatchModeRunsAStepAndRefusesUnknownOptions() {
+        using var files = new TestFiles();
+        (int Code, string Output, string Error) Batch(string options) {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImageRecompiler.exe");
+            var arguments = "\"" + exe + "\" --batch \"" + files.Write("X.xex", TestFiles.Xex()) + "\" \"" + files["OUT"] + "\" game " + options;
+            using var process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+            var error = process.StandardError.ReadToEndAsync();
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output, error.Result);
+        }
+        var codegen = Batch("--step codegen");
+        Assert.Equal(0, codegen.Code);
+        Assert.Contains(codegen.Output.Split('\n'), line => line.StartsWith("源码生成完成 "));
+        var refused = Batch("--nope x");
+        Assert.Equal((1, "未知参数 --nope"), (refused.Code, refused.Error.Trim()));
+    }
+
     /// <summary>
     /// A template for target "port": its own manifest, CMakeLists.txt and app header, its assets
     /// folder and the artifact in the workspace's bin folder.

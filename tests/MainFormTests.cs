@@ -99,6 +99,29 @@ public class MainFormTests : IDisposable {
         Assert.True(File.Exists(files["game/started"]));
     }
 
+    [Fact]
+    public void ToolsPageShowsTheFoundTools() {
+        using var form = Open();
+        Click(form, "   工具链");
+        Until(() => All(form).OfType<Label>().Any(label => label.Text.StartsWith("MSVC ")));
+        Assert.True(Label(form, "ISO / GOD 解包模块已就绪").Visible);
+        Assert.True(Label(form, "ReXGlue / LLVM / CMake / Ninja 已就绪").Visible);
+        Assert.True(Label(form, "MSVC 14.40.33807  ·  Windows SDK 10.0.22621.0").Visible);
+    }
+
+    [Fact]
+    public void BuildFromTheRecompilePagePublishesAndRemembersTheExe() {
+        using var form = Open();
+        Click(form, "   重编译");
+        foreach (var (row, text) in new[] { ("镜像或 XEX", files.Write("X.xex", TestFiles.Xex())), ("输出根目录", files["OUT"]), ("工程名", "game") })
+            All(form).OfType<TextBox>().Single(box => box.AccessibleName == row).Text = text;
+        Click(form, "开始编译");
+        Until(() => All(form).OfType<Label>().Any(label => label.Text == "编译完成 · game.exe"));
+        Assert.True(File.Exists(files["OUT/game.exe"]));
+        Assert.True(All(form).OfType<Button>().Single(b => b.Text == "运行 EXE").Enabled);
+        Assert.Equal(files["OUT/game.exe"], GameSettings.ReadPreference(Preferences, "LastExecutable"));
+    }
+
     private static MainForm Open() {
         var form = new MainForm();
         form.Show();
@@ -111,6 +134,13 @@ public class MainFormTests : IDisposable {
     private static Label Label(Control form, string text) => All(form).OfType<Label>().First(label => label.Text == text);
 
     private static CheckBox Toggle(Control form, string row) => All(form).OfType<CheckBox>().Single(box => box.Parent.AccessibleName == row);
+
+    /// <summary>
+    /// Lets the window handle its events until the condition holds or a minute has passed.
+    /// </summary>
+    private static void Until(Func<bool> condition) {
+        for (int wait = 0; wait < 1200 && !condition(); wait++) { Thread.Sleep(50); Application.DoEvents(); }
+    }
 
     private static void Click(Control form, string text) {
         All(form).OfType<Button>().First(button => button.Visible && button.Text.EndsWith(text)).PerformClick();
