@@ -27,7 +27,7 @@ public class BuildPipelineTests {
         var exe = files.Run(files.Request(files.Write("X.xex", TestFiles.Xex())));
         Assert.Equal(files["OUT/game.exe"], exe);
         Assert.Equal(TestFiles.Xex(), File.ReadAllBytes(files["OUT/assets/X.xex"]));
-        Assert.Contains("stand-in game", TestFiles.Execute("mono", "\"" + exe + "\""));
+        Assert.Contains("stand-in game", TestFiles.Execute("mono", "\"" + exe + "\"").Output);
     }
 
     [Fact]
@@ -37,7 +37,7 @@ public class BuildPipelineTests {
         files.Write("disc/media/intro.bik", "movie");
         var exe = files.Run(files.Request(files["disc"]));
         Assert.Equal("movie", File.ReadAllText(files["OUT/assets/media/intro.bik"]));
-        Assert.Contains("assets/default.xex found", TestFiles.Execute("mono", "\"" + exe + "\""));
+        Assert.Contains("assets/default.xex found", TestFiles.Execute("mono", "\"" + exe + "\"").Output);
     }
 
     [Fact]
@@ -101,19 +101,12 @@ public class BuildPipelineTests {
     [Fact]
     public void BatchModeRunsAStepAndRefusesUnknownOptions() {
         using var files = new TestFiles();
-        (int Code, string Output, string Error) Batch(string options) {
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImageRecompiler.exe");
-            var arguments = "\"" + exe + "\" --batch \"" + files.Write("X.xex", TestFiles.Xex()) + "\" \"" + files["OUT"] + "\" game " + options;
-            using var process = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-            var error = process.StandardError.ReadToEndAsync();
-            var output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return (process.ExitCode, output, error.Result);
-        }
-        var codegen = Batch("--step codegen");
+        var batch = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImageRecompiler.exe") + "\" --batch \"" +
+            files.Write("X.xex", TestFiles.Xex()) + "\" \"" + files["OUT"] + "\" game ";
+        var codegen = TestFiles.Execute("mono", batch + "--step codegen");
         Assert.Equal(0, codegen.Code);
         Assert.Contains(codegen.Output.Split('\n'), line => line.StartsWith("源码生成完成 "));
-        var refused = Batch("--nope x");
+        var refused = TestFiles.Execute("mono", batch + "--nope x");
         Assert.Equal((1, "未知参数 --nope"), (refused.Code, refused.Error.Trim()));
     }
 

@@ -93,10 +93,11 @@ internal sealed class TestFiles : IDisposable {
     public string Run(BuildRequest request, CancellationToken token = default) =>
         BuildPipeline.Run(request, Log.Enqueue, _ => { }, token);
 
-    public static string Execute(string file, string arguments) {
-        using var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true })!;
+    public static (int Code, string Output, string Error) Execute(string file, string arguments) {
+        using var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        return output;
+        return (process.ExitCode, output, error.Result);
     }
 }
