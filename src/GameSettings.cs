@@ -65,19 +65,20 @@ internal sealed class GameSettings {
     }
 
     /// <summary>
-    /// Each given key replaces its own line, or is appended when the file has none. The folder is
-    /// created when it is missing.
+    /// Each given key replaces every line that holds it, so a repeated key keeps no old value for
+    /// Read; a key the file lacks is appended. The folder is created when it is missing.
     /// </summary>
     private static void Write(string file, Dictionary<string, string> changes) {
         var lines = File.Exists(file) ? File.ReadAllLines(file, Utf8).ToList() : new List<string>();
-        var pending = new Dictionary<string, string>(changes, StringComparer.OrdinalIgnoreCase);
+        var values = new Dictionary<string, string>(changes, StringComparer.OrdinalIgnoreCase);
+        var pending = new HashSet<string>(values.Keys, StringComparer.OrdinalIgnoreCase);
         for (int index = 0; index < lines.Count; index++) {
             var key = Key(lines[index]);
-            if (!pending.TryGetValue(key, out var value)) continue;
+            if (!values.TryGetValue(key, out var value)) continue;
             lines[index] = key + "=" + value;
             pending.Remove(key);
         }
-        lines.AddRange(pending.Select(entry => entry.Key + "=" + entry.Value));
+        lines.AddRange(pending.Select(key => key + "=" + values[key]));
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
         File.WriteAllLines(file, lines, Utf8);
     }

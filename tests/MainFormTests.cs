@@ -47,6 +47,8 @@ public class MainFormTests : IDisposable {
 
     [Fact]
     public void SavedGraphicsSettingsLoadInANewWindow() {
+        Directory.CreateDirectory(Out);
+        File.WriteAllText(Settings, "Scale=3\nScale=3\n");
         using (var form = Open()) {
             Click(form, "   图形设置");
             Click(form, "2 倍（实验）");
@@ -55,7 +57,7 @@ public class MainFormTests : IDisposable {
             Click(form, "保存设置");
             Assert.True(Label(form, "图形设置已保存").Visible);
         }
-        Assert.Equal(["Scale=2", "Fsr=0", "Fxaa=1", "Vsync=0", "Monitor=0"], File.ReadAllLines(Settings));
+        Assert.Equal(["Scale=2", "Scale=2", "Fsr=0", "Fxaa=1", "Vsync=0", "Monitor=0"], File.ReadAllLines(Settings));
         using var reopened = Open();
         Assert.True(Label(reopened, "2 倍（实验）").Visible);
         Assert.True(Label(reopened, "FXAA 开启").Visible);
