@@ -163,11 +163,11 @@ namespace ImageRecompiler
                     Path.Combine(lib, @"ucrt\x64"),
                     Path.Combine(lib, @"um\x64")
                 };
-                string inc = string.Join(";", parts);
-                string lb = string.Join(";", libraries);
-                if (Complete(inc, lb)) return new WindowsBuildEnvironment {
-                    Include = inc,
-                    Lib = lb,
+                string includes = string.Join(";", parts);
+                string libs = string.Join(";", libraries);
+                if (Complete(includes, libs)) return new WindowsBuildEnvironment {
+                    Include = includes,
+                    Lib = libs,
                     Description = "MSVC " + Path.GetFileName(vc) + "  ·  Windows SDK " + Path.GetFileName(include)
                 };
             }
@@ -178,8 +178,8 @@ namespace ImageRecompiler
         {
             if (string.IsNullOrWhiteSpace(include) || string.IsNullOrWhiteSpace(lib)) return false;
             // Empty entries, e.g. from a trailing ';', are dropped.
-            String[] headers = include.Split(';').Where(p => p.Length > 0).ToArray();
-            String[] libraries = lib.Split(';').Where(p => p.Length > 0).ToArray();
+            string[] headers = include.Split(';').Where(p => p.Length > 0).ToArray();
+            string[] libraries = lib.Split(';').Where(p => p.Length > 0).ToArray();
             Func<string, bool> hasHeader = name => headers.Any(p => File.Exists(Path.Combine(p, name)));
             Func<string, bool> hasLibrary = name => libraries.Any(p => File.Exists(Path.Combine(p, name)));
             // Each file may come from any directory in the list, not necessarily the same one.
@@ -242,8 +242,8 @@ namespace ImageRecompiler
             using (var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
             using (var key = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows Kits\Installed Roots"))
             {
-                string cmd = key == null ? null : key.GetValue("KitsRoot10") as string;
-                if (!string.IsNullOrWhiteSpace(cmd)) yield return cmd;
+                string kitsRoot = key == null ? null : key.GetValue("KitsRoot10") as string;
+                if (!string.IsNullOrWhiteSpace(kitsRoot)) yield return kitsRoot;
             }
             // This default location is yielded even if it is absent. Versions returns nothing for
             // a missing folder.
