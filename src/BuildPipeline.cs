@@ -30,8 +30,7 @@ internal static class BuildPipeline {
     }
 
     static string Setting(string key, string fallback) {
-        var value = Environment.GetEnvironmentVariable(key);
-        return value ?? fallback;
+        return Environment.GetEnvironmentVariable(key) ?? fallback;
     }
 
     public static string Run(BuildRequest request, Action<string> report, Action<string> workspaceReady, CancellationToken token, Action<string> stageChanged = null) {
@@ -241,7 +240,7 @@ internal static class BuildPipeline {
             } catch (Exception ex) {
                 // Cancellation is logged without the exception message. Every failure is rethrown
                 // to the caller.
-                write((ex is OperationCanceledException ? "任务已取消。" : "失败 " + ex.Message));
+                write(ex is OperationCanceledException ? "任务已取消。" : "失败 " + ex.Message);
                 throw;
             }
         }
