@@ -1,9 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.Linq;
-using Microsoft.Win32;
 
 namespace ImageRecompiler {
     /// <summary>
