@@ -280,15 +280,14 @@ internal sealed class MainForm : Form {
         options.Step = new[]{"build", "codegen", "import"}[step.SelectedIndex];
         // Unpacking alone ignores the template.
         if (options.Step == "import") options.Profile = "";
-        Func<string?> run; var cancellation = new CancellationTokenSource();
+        var cancellation = new CancellationTokenSource();
         try {
             current = cancellation; start.Enabled = false; open.Enabled = false;
             projectFields.Enabled = false; runBuild.Enabled = false; cancel.Enabled = true; progress.Visible = true; progress.Running = true; log.Clear(); result = workspace = null;
             SetStatus("正在检查输入和编译环境…", BlueLight);
             // These callbacks run on the worker thread. They only touch the concurrent queue, a
             // field and Interlocked; controls are updated later by FlushLog.
-            run = () => BuildPipeline.Run(options, pending.Enqueue, path => workspace = path, cancellation.Token, stage => Interlocked.Exchange(ref buildStage, stage));
-            result = await Task.Run(run);
+            result = await Task.Run(() => BuildPipeline.Run(options, pending.Enqueue, path => workspace = path, cancellation.Token, stage => Interlocked.Exchange(ref buildStage, stage)));
             // Only the build step returns an EXE path. Other steps may return a folder, which is
             // shown as is.
             if (options.Step == "build" && File.Exists(result)) {
