@@ -512,9 +512,8 @@ internal sealed class MainForm : Form {
         AddRow(grid, "FSR 3.1（实验）", fsrOptions);
         AddRow(grid, "性能监测", Toggle(monitor));
         var limitValue = Note("60 FPS"); limitValue.ForeColor = TextColor; AddRow(grid, "帧率上限", limitValue);
-        var save = BrowseButton("保存设置", () => SaveGraphics()); save.BackColor = Blue;
+        var save = BrowseButton("保存设置", () => SaveGraphics());
         var play = BrowseButton("开始游戏", () => StartPreferredGame()); play.BackColor = Blue;
-        save.BackColor = ButtonColor;
         layout.Controls.Add(Buttons(play, save), 0, 4);
         graphicsStatus = Note(""); layout.Controls.Add(graphicsStatus, 0, 5);
         return page;
