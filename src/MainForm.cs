@@ -42,7 +42,7 @@ internal sealed class MainForm : Form {
     private readonly Button open = MakeButton("打开输出目录", false);
     private readonly Button runBuild = MakeButton("运行 EXE", false);
     private TableLayoutPanel projectFields = null!;
-    private Label decoderStatus = null!;
+    private Label unpackerStatus = null!;
     private Label compilerStatus = null!;
     private Label windowsStatus = null!;
     private Button checkTools = null!;
@@ -167,7 +167,7 @@ internal sealed class MainForm : Form {
         var card = FullCard();
         page.Controls.Add(card, 0, 2);
         var grid = PanelGrid(card);
-        AddRow(grid, "镜像解包", decoderStatus = Note(""));
+        AddRow(grid, "镜像解包", unpackerStatus = Note(""));
         AddRow(grid, "重编译工具", compilerStatus = Note(""));
         AddRow(grid, "Windows 编译组件", windowsStatus = Note(""));
         checkTools = MakeButton("重新检查", true);
@@ -190,7 +190,7 @@ internal sealed class MainForm : Form {
         }
         try {
             var options = BuildPipeline.Defaults(launcherRoot);
-            decoderStatus.Text = File.Exists(options.Extractor) ? "ISO / GOD 解包模块已就绪" : "缺少镜像解包模块";
+            unpackerStatus.Text = File.Exists(options.Extractor) ? "ISO / GOD 解包模块已就绪" : "缺少镜像解包模块";
             string[] tools = ["clang++.exe", "lld-link.exe", "cmake.exe", "ninja.exe"];
             var compilerReady = File.Exists(Path.Combine(options.Sdk, "bin", "rexglue.exe"));
             // &= keeps checking the other tools. All four, plus rexglue.exe, must exist to count
