@@ -66,8 +66,6 @@ internal sealed class BuildProgressBar : Control {
 
     public BuildProgressBar() {
         DoubleBuffered = true;
-        BackColor = Color.FromArgb(19, 23, 31);
-        ForeColor = Color.FromArgb(134, 180, 238);
         timer.Tick += (_, _) => { offset = (offset + 6) % Math.Max(1, Width + Width / 4); Invalidate(); };
     }
 

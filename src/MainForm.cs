@@ -129,6 +129,7 @@ internal sealed class MainForm : Form {
         var progressHost = new BufferedPanel { Dock = DockStyle.Fill, Margin = new Padding(0, 4, 0, 6) };
         progressHost.Controls.Add(status);
         progress.Height = 3; progress.Dock = DockStyle.Bottom; progress.Visible = false;
+        progress.BackColor = FieldColor; progress.ForeColor = BlueLight;
         progressHost.Controls.Add(progress);
         page.Controls.Add(progressHost, 0, 3);
         log.Dock = DockStyle.Fill; log.Margin = new Padding(0);
