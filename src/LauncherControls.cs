@@ -43,8 +43,7 @@ internal static class Rounding {
     }
 }
 
-internal sealed class RoundedPanel : Panel {
-    public RoundedPanel() => DoubleBuffered = true;
+internal sealed class RoundedPanel : BufferedPanel {
     protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); Rounding.Apply(this); }
 }
 
